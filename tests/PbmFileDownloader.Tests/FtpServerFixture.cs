@@ -44,10 +44,10 @@ namespace PbmFileDownloader.Tests
         public FtpDownloadSettings CreateJob(string name, params string[] fileNames)
         {
             Directory.CreateDirectory(Path.Combine(Root, name, "bak"));
+            Directory.CreateDirectory(Path.Combine(Root, name, "in"));
             foreach (var fileName in fileNames)
             {
                 var path = Path.Combine(Root, name, "in", fileName);
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, fileName);
                 File.SetLastWriteTime(path, OldTime);
             }
@@ -64,7 +64,7 @@ namespace PbmFileDownloader.Tests
             };
         }
 
-        public static readonly DateTime OldTime = new DateTime(2024, 1, 5, 14, 30, 0);
+        private static readonly DateTime OldTime = new DateTime(2024, 1, 5, 14, 30, 0);
 
         /// <summary>
         /// Polls for at most 30 seconds; the caller's asserts tell whether it came.
