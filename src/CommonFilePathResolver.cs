@@ -122,7 +122,7 @@ namespace PbmFileDownloader
             // Groups are the digits after the leading letters (date), one digit (session) and the
             // non-digit run up to the next underscore (currency); at least one more character must
             // follow. An empty dictionary means no match.
-            var regex = new Regex(@"^[a-z,A-z]+(?<date>\d+)_(?<session>\d{1})_(?<currency>\D+)_.+", RegexOptions.Singleline);
+            var regex = new Regex(@"^[a-z,A-Z]+(?<date>\d+)_(?<session>\d{1})_(?<currency>\D+?)_.+", RegexOptions.Singleline);
             var match = regex.Match(fileName);
             if (match.Success)
             {

@@ -61,7 +61,7 @@ namespace PbmFileDownloader
             {
                 try
                 {
-                    var client = new FtpClient()
+                    using var client = new FtpClient()
                     {
                         Host = _settings.Host,
                         Credentials = new NetworkCredential(_settings.UserName, _settings.Password)
@@ -91,18 +91,25 @@ namespace PbmFileDownloader
 
                             foreach (var file in fileWithFilter)
                             {
-                                LogRequest("Downloading File => {0}", file.Name);
-                                // Both paths are resolved, and their folders created, before
-                                // downloading, so a path failure leaves the source file in place.
-                                var localFile = _filePathResolver.GetLocalFileFullPath(_settings, file);
-                                var backupFile = _filePathResolver.GetRemoteBackupFileFullPath(_settings, client, file);
-                                FtpUtil.DownloadFile(client, localFile, file.FullName);
-                                LogRequest("File Successfully Downloaded => {0}", file.Name);
-                                LogRequest("Moving file  to {0}", backupFile);
-                                // The move runs only after the download succeeds; any exception
-                                // skips the rest of the cycle and the loop tries again.
-                                FtpUtil.ForceRename(client, file.FullName, backupFile);
-                                LogRequest("Moved file to Backup Path => {0} ", backupFile);
+                                try
+                                {
+                                    LogRequest("Downloading File => {0}", file.Name);
+                                    // Both paths are resolved, and their folders created, before
+                                    // downloading, so a path failure leaves the source file in place.
+                                    var localFile = _filePathResolver.GetLocalFileFullPath(_settings, file);
+                                    var backupFile = _filePathResolver.GetRemoteBackupFileFullPath(_settings, client, file);
+                                    FtpUtil.DownloadFile(client, localFile, file.FullName);
+                                    LogRequest("File Successfully Downloaded => {0}", file.Name);
+                                    LogRequest("Moving file  to {0}", backupFile);
+                                    // The move runs only after the download succeeds; an exception
+                                    // skips this file only, and the next cycle tries it again.
+                                    FtpUtil.ForceRename(client, file.FullName, backupFile);
+                                    LogRequest("Moved file to Backup Path => {0} ", backupFile);
+                                }
+                                catch (Exception e)
+                                {
+                                    LogRequest("Error Occured while downloading file from Pbm. Stack Trace =>{0}", e.ExtendedMessage());
+                                }
                             }
                         }
                         client.Disconnect();

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
+using System.Threading;
 using FluentFTP;
 using Xunit;
 
@@ -57,13 +59,34 @@ namespace PbmFileDownloader.Tests
             Assert.True(File.Exists(Path.Combine(settings.LocalDestinationDir, "bc.txt")));
         }
 
+        [Fact]
+        public void AFileThatKeepsFailingDoesNotHoldBackNewerOnes()
+        {
+            var settings = _ftp.CreateJob("failing", "old.txt", "new.txt");
+            File.SetLastWriteTime(Path.Combine(_ftp.Root, "failing", "in", "new.txt"), DateTime.Now.AddHours(-1));
+            Directory.CreateDirectory(Path.Combine(settings.LocalDestinationDir, "old.txt"));
+            Run(settings, () => FilesIn("failing", "in").Length == 1);
+            Assert.Equal(new[] { "old.txt" }, FilesIn("failing", "in"));
+            Assert.Equal("new.txt", File.ReadAllText(Path.Combine(settings.LocalDestinationDir, "new.txt")));
+        }
+
+        [Fact]
+        public void ACycleWithNothingToDoClosesItsConnection()
+        {
+            var downloadManger = new DownloadManger(_ftp.CreateJob("idle"));
+            downloadManger.Start();
+            Thread.Sleep(3000);
+            downloadManger.Stop();
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), connection => connection.RemoteEndPoint.Port == 21 && connection.State == TcpState.Established);
+        }
+
         [Theory]
         [InlineData("EFT", "PbmFileDownloader.EftReportFilePathResolver, PbmFileDownloader", "1", "2")]
         [InlineData("BACH", "PbmFileDownloader.BachReportFilePathResolver, PbmFileDownloader", "Hv", "Rv")]
         public void ReportLayoutFoldersComeFromTheFileName(string prefix, string resolver, string session1Folder, string session2Folder)
         {
             var report1 = prefix + "20240202_1_USD_001.txt";
-            var report2 = prefix + "20240202_2_USD_001.txt";
+            var report2 = prefix + "20240202_2_USD_IN_001.txt";
             var settings = _ftp.CreateJob(prefix, report1, report2, "summary.txt");
             settings.FilePathResolverClassName = resolver;
             Run(settings, () => FilesIn(prefix, "in").Length == 0);
